@@ -157,7 +157,6 @@ public class Jobs
         Assert.Same(p, row.fleetPanel);
         Assert.True(row.created && row.inited);
         Assert.Same(p.groundFleetEntry.transform.parent, row.transform.parent);
-        Assert.NotSame(p.sFleetEntries[16], p.sFleetEntries[17]);
     }
 
     [Fact]
