@@ -19,9 +19,9 @@ namespace DSP_Battle
         public const int MaxCharge = 100;
 
         public static Droplet[] dropletPool = NewPool(5);
-        public static int dropletArrayLength = 5;
+        public static int dropletArrayLength = dropletPool.Length;
         // 每个水滴的跃迁冲刺充能
-        public static List<int> warpRushCharge = new List<int>(new int[5]);
+        public static List<int> warpRushCharge = new List<int>(new int[dropletArrayLength]);
 
         static Droplet[] NewPool(int n)
         {
