@@ -101,7 +101,7 @@ namespace VoidFleetCap
                     new HarmonyMethod(typeof(Patches).GetMethod("ZSFleetEntries")), null);
             });
 
-            Log.LogInfo("1.3.7 installed, slots=" + Slots
+            Log.LogInfo(VERSION + " installed, slots=" + Slots
                 + " fleetTechMax=23 droneRateMax=20 droneDurabilityMax=30");
 
             // The load hook is registered before the scan of loaded assemblies, so DSP_Battle is
@@ -146,7 +146,7 @@ namespace VoidFleetCap
             // Prefix to Setup(int, GameData). It cuts arrays longer than 8 back to 8, but only for
             // modules whose entityId is not above zero. Finish then restores 48 for the mecha's
             // own modules.
-            Cap.Shrink(__instance, 8);
+            Cap.Shrink(__instance, FleetSync.VanillaFleets);
         }
 
         public static void Finish(CombatModuleComponent __instance)
@@ -334,7 +334,7 @@ namespace VoidFleetCap
                 return;
             ModuleFleet[] fleets = component.moduleFleets;
             Pose[] poses = component.moduleFleetPoses;
-            if (fleets == null || fleets.Length != 8 || poses == null || poses.Length != 8
+            if (fleets == null || fleets.Length != FleetSync.VanillaFleets || poses == null || poses.Length != FleetSync.VanillaFleets
                 || fleets[0].protoId <= 0 || fleets[0].fighters == null)
                 return;
             for (int i = 1; i < fleets.Length; i++)
@@ -458,12 +458,12 @@ namespace VoidFleetCap
         {
             Array arr = fp.GetValue(c) as Array;
             if (arr == null) return;
-            if (arr.Length <= 8) return;
+            if (arr.Length <= FleetSync.VanillaFleets) return;
             // Slot i reuses pose i % 8, so slot 13 takes pose 5. The source is always within the
             // first eight.
-            for (int i = 8; i < arr.Length; i++)
+            for (int i = FleetSync.VanillaFleets; i < arr.Length; i++)
             {
-                object old = arr.GetValue(i % 8);
+                object old = arr.GetValue(i % FleetSync.VanillaFleets);
                 if (old != null) arr.SetValue(old, i);
             }
         }
