@@ -199,8 +199,7 @@ namespace VoidFleetCap
             try
             {
                 var f = AccessTools.Field(typeof(CombatModuleComponent), "moduleFleets");
-                object v = f.GetValue(__instance);
-                Array a = v as Array;
+                Array a = f.GetValue(__instance) as Array;
                 if (a == null) return true;
                 // Returning false skips the original call for an index outside moduleFleets. If
                 // the array cannot be read, the original runs.

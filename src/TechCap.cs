@@ -45,11 +45,11 @@ namespace VoidFleetCap
             return best;
         }
 
-        private static TechCap.Target TargetOf(string name)
+        private static Target TargetOf(string name)
         {
             foreach (var t in Targets) if (t.Name == name) return t;
             // Names outside the table fall back to tier 7, max 23.
-            return new TechCap.Target { Name = name, Tier = 7, Max = 23 };
+            return new Target { Name = name, Tier = 7, Max = 23 };
         }
 
         private static readonly System.Collections.Generic.Dictionary<string, TechProto> cache
