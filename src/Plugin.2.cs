@@ -32,8 +32,8 @@ namespace VoidFleetCap
             HarmonyMethod prep = new HarmonyMethod(typeof(Patches).GetMethod("Prep"));
             HarmonyMethod finish = new HarmonyMethod(typeof(Patches).GetMethod("Finish"));
             HarmonyMethod clamp = new HarmonyMethod(typeof(Patches).GetMethod("Clamp"));
-            P("GameTick/clamp", () => h.Patch(t.GetMethod("GameTick", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly), prefix: clamp));
-            P("Import", () => h.Patch(t.GetMethod("Import", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly), postfix: finish));
+            TryPatch("GameTick/clamp", () => h.Patch(t.GetMethod("GameTick", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly), prefix: clamp));
+            TryPatch("Import", () => h.Patch(t.GetMethod("Import", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly), postfix: finish));
             try
             {
                 MethodInfo ar = t.GetMethod("AutoReplenishAllFleets", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
@@ -50,19 +50,19 @@ namespace VoidFleetCap
                 MethodInfo mm = mi;
                 ParameterInfo[] pp = mi.GetParameters();
                 string pt = pp.Length > 0 ? pp[0].ParameterType.Name : "?";
-                P("Setup(" + pt + ")", () => h.Patch(mm, prefix: prep, postfix: finish));
+                TryPatch("Setup(" + pt + ")", () => h.Patch(mm, prefix: prep, postfix: finish));
             }
-            P("UIMechaWindow._OnCreate/pageButtons", () =>
+            TryPatch("UIMechaWindow._OnCreate/pageButtons", () =>
             {
                 MethodInfo oc = AccessTools.Method(typeof(UIMechaWindow), "_OnCreate");
                 h.Patch(oc, postfix: new HarmonyMethod(typeof(Patches).GetMethod("PageButtons")));
             });
-            P("TechProto.GetHashNeeded", () =>
+            TryPatch("TechProto.GetHashNeeded", () =>
             {
                 MethodInfo gh = AccessTools.Method(typeof(TechProto), "GetHashNeeded");
                 h.Patch(gh, prefix: new HarmonyMethod(typeof(Patches).GetMethod("HashNeeded")));
             });
-            P("UIZS_FleetPanel.RefreshCompletely/entries", () =>
+            TryPatch("UIZS_FleetPanel.RefreshCompletely/entries", () =>
             {
                 MethodInfo rc = AccessTools.Method(typeof(UIZS_FleetPanel), "RefreshCompletely");
                 h.Patch(rc, prefix: new HarmonyMethod(typeof(Patches).GetMethod("ZSFleetEntries")));
@@ -80,7 +80,7 @@ namespace VoidFleetCap
             }
         }
 
-        static void P(string label, Action a)
+        static void TryPatch(string label, Action a)
         {
             try { a(); Log.LogInfo("  patched " + label); }
             catch (Exception e) { Log.LogError("  patch " + label + " failed: " + e.Message); }

@@ -38,17 +38,17 @@ namespace VoidFleetCap
             var finish = new HarmonyMethod(typeof(Patches).GetMethod("Finish"));
             var clamp = new HarmonyMethod(typeof(Patches).GetMethod("Clamp"));
 
-            P("GameTick/clamp", delegate
+            TryPatch("GameTick/clamp", delegate
             {
                 h.Patch(t.GetMethod("GameTick", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly),
                     clamp, null, null);
             });
-            P("Import", delegate
+            TryPatch("Import", delegate
             {
                 h.Patch(t.GetMethod("Import", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly),
                     null, finish, null);
             });
-            P("Export", delegate
+            TryPatch("Export", delegate
             {
                 h.Patch(t.GetMethod("Export", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly),
                     new HarmonyMethod(typeof(Patches).GetMethod("RepairGroundModule")), null, null);
@@ -61,21 +61,21 @@ namespace VoidFleetCap
                 if (rep != null)
                     h.Patch(rep,
                         new HarmonyMethod(typeof(Patches).GetMethod("ReplenishPrep")), null, null);
-                var rri = t.GetMethod("ReplenishFleet", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                if (rri != null)
-                    h.Patch(rri,
+                var rf = t.GetMethod("ReplenishFleet", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                if (rf != null)
+                    h.Patch(rf,
                         new HarmonyMethod(typeof(Patches).GetMethod("ReplenishIndex")), null, null);
             }
             catch (Exception e) { Log.LogWarning("replenish patch: " + e.Message); }
 
-            P("Setup(Int32)", delegate
+            TryPatch("Setup(Int32)", delegate
             {
                 h.Patch(t.GetMethod("Setup",
                         BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly,
                         null, new Type[] { typeof(int), typeof(GameData) }, null),
                     prep, finish, null);
             });
-            P("Setup(PrefabDesc)", delegate
+            TryPatch("Setup(PrefabDesc)", delegate
             {
                 h.Patch(t.GetMethod("Setup",
                         BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly,
@@ -83,19 +83,19 @@ namespace VoidFleetCap
                     null, new HarmonyMethod(typeof(Patches).GetMethod("RepairGroundModule")), null);
             });
 
-            P("UIMechaWindow._OnCreate/pageButtons", delegate
+            TryPatch("UIMechaWindow._OnCreate/pageButtons", delegate
             {
                 h.Patch(AccessTools.Method(typeof(UIMechaWindow), "_OnCreate", null, null),
                     null, new HarmonyMethod(typeof(Patches).GetMethod("PageButtons")), null);
             });
 
-            P("TechProto.GetHashNeeded", delegate
+            TryPatch("TechProto.GetHashNeeded", delegate
             {
                 h.Patch(AccessTools.Method(typeof(TechProto), "GetHashNeeded", null, null),
                     new HarmonyMethod(typeof(Patches).GetMethod("HashNeeded")), null);
             });
 
-            P("UIZS_FleetPanel.RefreshCompletely/entries", delegate
+            TryPatch("UIZS_FleetPanel.RefreshCompletely/entries", delegate
             {
                 h.Patch(AccessTools.Method(typeof(UIZS_FleetPanel), "RefreshCompletely", null, null),
                     new HarmonyMethod(typeof(Patches).GetMethod("ZSFleetEntries")), null);
@@ -119,7 +119,7 @@ namespace VoidFleetCap
             }
         }
 
-        private static void P(string label, Action a)
+        private static void TryPatch(string label, Action a)
         {
             // Each patch is applied on its own, so one missing method does not stop the rest.
             try { a(); Log.LogInfo("  patched " + label); }

@@ -97,11 +97,11 @@ namespace VoidFleetCap
                     int blv = System.Math.Max(1, p.Level);
                     BaseLevel[p.ID] = blv;
                     BaseHash[p.ID] = p.GetHashNeeded(blv);
-                    int psum = 0;
+                    int pmax = 0;
                     // This keeps the largest entry, not a sum. It stays 0 when ItemPoints is null,
                     // empty or holds no positive value.
-                    if (p.ItemPoints != null) foreach (var v in p.ItemPoints) if (v > psum) psum = v;
-                    Points[p.ID] = psum;
+                    if (p.ItemPoints != null) foreach (var v in p.ItemPoints) if (v > pmax) pmax = v;
+                    Points[p.ID] = pmax;
                 }
                 // Raised on every call, since the proto's MaxLevel is what the repair loop below
                 // compares against.
