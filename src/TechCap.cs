@@ -1,8 +1,3 @@
-using HarmonyLib;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-
 namespace VoidFleetCap
 {
     internal static class TechCap

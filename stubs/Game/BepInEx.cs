@@ -52,9 +52,3 @@ namespace BepInEx.Logging
         }
     }
 }
-
-namespace BepInEx.Configuration
-{
-    // TechCap.cs imports this namespace; nothing in it is used.
-    public class ConfigFile { }
-}
