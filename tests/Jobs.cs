@@ -6,7 +6,7 @@ using HarmonyLib;
 using VoidFleetCap;
 using Xunit;
 
-// One test a job of ../shared/JOBS.md, each through the game's methods and Update frames.
+// One test for each thing the plug-in does, each through the game's methods and Update frames.
 [Collection("game")]
 public class Jobs
 {
@@ -15,7 +15,7 @@ public class Jobs
     public Jobs(Host host) { this.host = host; }
 
     [Fact]
-    public void J1_AwakeAppliesEveryPatch()
+    public void AwakeAppliesEveryPatch()
     {
         string log = host.Log.ToString();
         foreach (string label in new[] { "GameTick/clamp", "Import", "Export", "Setup(Int32)", "Setup(PrefabDesc)",
@@ -28,7 +28,7 @@ public class Jobs
     }
 
     [Fact]
-    public void J2_MechaModulesHold48Slots()
+    public void MechaModulesHold48Slots()
     {
         Mecha m = host.NewMecha();
         CombatModuleComponent g = m.groundCombatModule, s = m.spaceCombatModule;
@@ -51,7 +51,7 @@ public class Jobs
     }
 
     [Fact]
-    public void J3_CountsStayWithinTheArrays()
+    public void CountsStayWithinTheArrays()
     {
         var c = new CombatModuleComponent();
         c.Setup(Host.GroundFleet, GameMain.data);
@@ -70,7 +70,7 @@ public class Jobs
     }
 
     [Fact]
-    public void J4_PhantomGroundSlotsAreCut()
+    public void PhantomGroundSlotsAreCut()
     {
         var e = new CombatModuleComponent { entityId = 42 };
         e.Setup(new PrefabDesc { combatModuleFleetProtoIds = new[] { Host.GroundFleet } }, GameMain.data);
@@ -89,7 +89,7 @@ public class Jobs
     }
 
     [Fact]
-    public void J5_TechCapsRaised()
+    public void TechCapsRaised()
     {
         host.Frames(120);
         int[] max = { 23, 23, 20, 30 };
@@ -106,7 +106,7 @@ public class Jobs
     }
 
     [Fact]
-    public void J6_TargetTechsPricedByLevel()
+    public void TargetTechsPricedByLevel()
     {
         host.Frames(60);
         TechProto[] t = LDB.techs.dataArray;
@@ -117,7 +117,7 @@ public class Jobs
     }
 
     [Fact]
-    public void J7_FleetCountFollowsTheTech()
+    public void FleetCountFollowsTheTech()
     {
         Mecha m = host.NewMecha();
         Host.SetLevel(1801, 12);
@@ -128,7 +128,7 @@ public class Jobs
     }
 
     [Fact]
-    public void J8_PageButtonsCloned()
+    public void PageButtonsCloned()
     {
         var tpl = new UIButton();
         tpl.transform.parent = new UnityEngine.Transform();
@@ -142,7 +142,7 @@ public class Jobs
     }
 
     [Fact]
-    public void J9_FleetPanelRowsFollowTheCount()
+    public void FleetPanelRowsFollowTheCount()
     {
         Mecha m = host.NewMecha();
         m.groundCombatModule.fleetCount = 18;
@@ -160,7 +160,7 @@ public class Jobs
     }
 
     [Fact]
-    public void J10_DropletPoolGrows()
+    public void DropletPoolGrows()
     {
         Droplet[] pool = Droplets.dropletPool;
         Assert.Equal(144, pool.Length);
